@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace Vis2NodeTrix {
+    public partial class App : Application {
+    }
+}
