@@ -126,7 +126,7 @@ namespace Vis2NodeTrix
 
             // Values here are an absolute target, so the offsets below are taken from the current
             // Pos; e.g. target (300,200) from Pos (100,50) animates by (200,150).
-            if (e.Type == AnimationType.TRANSLATE_TO_GROUP_BY_SPRINGEFFECT && e.Values.Length == 2 && (e.Data as GroupNode) != null)
+            if (e.Type == AnimationType.TRANSLATE_TO_MATRIX && e.Values.Length == 2 && (e.Data as GroupNode) != null)
             {
                 RenderTransform = new TranslateTransform();
                 curAnimationType = e.Type;
@@ -184,7 +184,7 @@ namespace Vis2NodeTrix
             // Not an else-if: the matrix branch has just set the type to NONE on its second
             // completion, so this test fails then and the group merge runs only for a group
             // animation.
-            if (curAnimationType == AnimationType.TRANSLATE_TO_GROUP_BY_SPRINGEFFECT)
+            if (curAnimationType == AnimationType.TRANSLATE_TO_MATRIX)
             {
                 if (translateAnimationFirstFinished)
                 {
