@@ -268,6 +268,7 @@ namespace Vis2NodeTrix
 		private void loadState(XmlDocument doc)
 		{
 			string id = doc.DocumentElement.Attributes.Item(0).InnerText;
+			inputDataFile = id;
 
 
 			List<SimpleNode> baseNodes = new List<SimpleNode>();
@@ -445,6 +446,7 @@ namespace Vis2NodeTrix
 				{
 					//load raw data
 					List<SimpleNode> table = loadRawInputData(doc, removeDoubleNodes, removeUnlinkedNodes);
+					inputDataFile = opendlg.FileName;
 
 					// Raw data has no saved view, so translation and zoom go back to identity.
 					Nodes.Clear();
