@@ -770,19 +770,13 @@ namespace Vis2NodeTrix
 
 		#region Other
 
-		private static RenderTargetBitmap renderTarget;
-
 		private RenderTargetBitmap RenderVisual(Visual _visual)
 		{
-			// Created once, sized to the presenter at first use, and shared through the static
-			// field by later exports.
-			if (renderTarget == null)
-			{
-				renderTarget = new RenderTargetBitmap(
-					(int)graphPresenter1.ActualWidth,
-					(int)graphPresenter1.ActualHeight,
-					96, 96, PixelFormats.Default);
-			}
+			// Sized to the presenter at each export, as the cropped image is.
+			RenderTargetBitmap renderTarget = new RenderTargetBitmap(
+				(int)graphPresenter1.ActualWidth,
+				(int)graphPresenter1.ActualHeight,
+				96, 96, PixelFormats.Default);
 
 
 			renderTarget.Render(_visual);

@@ -138,7 +138,7 @@ namespace Vis2NodeTrix
 
                 GroupNode group2 = child2.ParentNode;
 
-                group2.Nodes.Remove(child2);
+                group2.RemoveNode(child2);
                 // An emptied group is removed from the graph. A group left with one member is
                 // dissolved, and that member returns at the group's position.
                 if (group2.Nodes.Count == 0)
@@ -149,7 +149,7 @@ namespace Vis2NodeTrix
                 {
                     SimpleNode lastChild = group2.Nodes.First();
 
-                    group2.Nodes.Remove(lastChild);
+                    group2.RemoveNode(lastChild);
                     lastChild.Pos = group2.Pos;
 
                     gp.Nodes.Remove(group2);
