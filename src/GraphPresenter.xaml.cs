@@ -206,8 +206,13 @@ namespace Vis2NodeTrix
             EdgePresenter.Clear();
 
             BaseNodePresenter presenterVisual;
-            // Nodes must not be null here, and every node must be a SimpleNode or a GroupNode. Any
-            // other type adds a null visual.
+            // Without Nodes the presenter stays empty. Every node must be a SimpleNode or a
+            // GroupNode. Any other type adds a null visual.
+            if (Nodes == null)
+            {
+                return;
+            }
+
             foreach (BaseNode node in Nodes)
             {
                 presenterVisual = null;

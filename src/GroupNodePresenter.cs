@@ -290,8 +290,12 @@ namespace Vis2NodeTrix
           // force sum
           forceTotal += v;
           // The sum is renormalised after every edge, so earlier edges weigh less than later ones.
-          // Result length is 1, or 0 when no usable edge exists.
-          forceTotal.Normalize();
+          // Result length is 1, or 0 when no usable edge exists or the directions cancel, which
+          // is not normalised since that would give NaN.
+          if (forceTotal.Length != 0)
+          {
+            forceTotal.Normalize();
+          }
         }
       }
       return forceTotal;
@@ -386,9 +390,11 @@ namespace Vis2NodeTrix
       Pt pt = new Pt();
       if (GetCursorPos(out pt))
       {
-        // GetCursorPos gives screen pixels, which are used unchanged as window coordinates.
-        w.Left = pt.X;
-        w.Top = pt.Y;
+        // GetCursorPos gives screen pixels, which are turned into the window's device-independent
+        // units.
+        Point p = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(new Point(pt.X, pt.Y));
+        w.Left = p.X;
+        w.Top = p.Y;
       }
     }
 

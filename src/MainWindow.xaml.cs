@@ -433,7 +433,15 @@ namespace Vis2NodeTrix
 				XmlDocument doc = new XmlDocument();
 				doc.XmlResolver = null;
 
-				doc.Load(opendlg.FileName);
+				try
+				{
+					doc.Load(opendlg.FileName);
+				}
+				catch (XmlException ex)
+				{
+					MessageBox.Show(ex.Message);
+					return;
+				}
 
 				// The root element name decides which format is read. Any other root is ignored
 				// without a message.
@@ -814,10 +822,9 @@ namespace Vis2NodeTrix
 				stream.Flush();
 				stream.Position = 0;
 
+				// The image reads from the stream for as long as it lives, so the stream is closed
+				// after it.
 				System.Drawing.Image img = System.Drawing.Image.FromStream(stream);
-				stream.Close();
-				stream.Dispose();
-				stream = null;
 
 				// The crop starts one pixel before the smallest node coordinate, clamped at 0.
 				// With minCoords at (120, 80), this gives x0 = 119 and y0 = 79.
@@ -836,6 +843,9 @@ namespace Vis2NodeTrix
 
 				limg.Save(savefile.FileName);
 				img.Dispose();
+				stream.Close();
+				stream.Dispose();
+				stream = null;
 				limg.Dispose();
 				img = null;
 				limg = null;

@@ -70,11 +70,12 @@ namespace Vis2NodeTrix {
       }
 
       // The exit direction weights the neighbouring curve point four to one over the centre line.
-      // The head side reads Points[1], so at least two points are required. A normalized zero
-      // vector is NaN, hence the zeroing.
+      // Each side skips its own end point: the head reads Points[1] and the tail the second to
+      // last, so at least two points are required. A normalized zero vector is NaN, hence the
+      // zeroing.
       Vector v;
       if (tail == this) {
-        Vector lastPoint = tail.Pos - _edge.Points[_edge.Points.Count - 1];
+        Vector lastPoint = tail.Pos - _edge.Points[_edge.Points.Count - 2];
         Vector translationVec = tail.Pos - head.Pos;
         lastPoint.Normalize();
         translationVec.Normalize();

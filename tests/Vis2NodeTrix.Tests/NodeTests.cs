@@ -61,7 +61,7 @@ namespace Vis2NodeTrix.Tests
 
             // Head side: the edge comes straight from the right.
             Assert.Equal(new Point(145, 100), a.PointOnBox(edge));
-            // Tail side: its last point is the centre, so only the line between the ends counts.
+            // Tail side: its neighbouring point lies on the line between the ends too.
             Assert.Equal(new Point(155, 100), b.PointOnBox(edge));
         }
 
