@@ -59,13 +59,13 @@ namespace Vis2NodeTrix
     /// <summary>
     /// Dependency property to bind Node
     /// </summary>
-    new public static readonly DependencyProperty NodeProperty =
+    public static readonly DependencyProperty NodeProperty =
         DependencyProperty.Register("Node", typeof(GroupNode), typeof(GroupNodePresenter));
 
     /// <summary>
     /// Dependency property to bind Matrix
     /// </summary>
-    new public static readonly DependencyProperty MatrixProperty =
+    public static readonly DependencyProperty MatrixProperty =
         DependencyProperty.Register("Matrix", typeof(Grid), typeof(GroupNodePresenter));
     
     /// <summary>

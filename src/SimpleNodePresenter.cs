@@ -40,7 +40,7 @@ namespace Vis2NodeTrix
         /// <summary>
         /// Dependency property to binding Node
         /// </summary>
-        new public static readonly DependencyProperty NodeProperty =
+        public static readonly DependencyProperty NodeProperty =
             DependencyProperty.Register("Node", typeof(SimpleNode), typeof(SimpleNodePresenter));
 
         /// <summary>
