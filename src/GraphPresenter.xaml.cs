@@ -18,15 +18,15 @@ namespace Vis2NodeTrix
         /// decides what is drawn on top.
         /// </summary>
         private VisualCollection Visuals;
-        private ObservableCollection<BaseNodePresenter> NodePresenter;
-        private ObservableCollection<EdgePresenter> EdgePresenter;
+        private ObservableCollection<BaseNodePresenter> nodePresenters;
+        private ObservableCollection<EdgePresenter> edgePresenters;
 
         public GraphPresenter()
         {
             InitializeComponent();
             Visuals = new VisualCollection(this);
-            NodePresenter = new ObservableCollection<BaseNodePresenter>();
-            EdgePresenter = new ObservableCollection<EdgePresenter>();
+            nodePresenters = new ObservableCollection<BaseNodePresenter>();
+            edgePresenters = new ObservableCollection<EdgePresenter>();
             // Set the backing fields directly, because the public setters would call UpdateVisuals
             // before Nodes has any value.
             showLabels = true;
@@ -197,13 +197,13 @@ namespace Vis2NodeTrix
             // Rebuilds every presenter from scratch. Edge presenters are unhooked first so the old
             // ones stop listening to node changes.
             Visuals.Clear();
-            NodePresenter.Clear();
+            nodePresenters.Clear();
 
-            foreach (EdgePresenter presenter in EdgePresenter)
+            foreach (EdgePresenter presenter in edgePresenters)
             {
                 presenter.RemoveMyHandler();
             }
-            EdgePresenter.Clear();
+            edgePresenters.Clear();
 
             BaseNodePresenter presenterVisual;
             // Without Nodes the presenter stays empty. Every node must be a SimpleNode or a
@@ -227,7 +227,7 @@ namespace Vis2NodeTrix
                 }
 
                 Visuals.Add(presenterVisual);
-                NodePresenter.Add(presenterVisual);
+                nodePresenters.Add(presenterVisual);
             }
 
             // Each edge appears in the Connections of both of its ends. Only the end that is the
@@ -242,7 +242,7 @@ namespace Vis2NodeTrix
                         edgePresenter.UpdateCurrentLength();
                         edgePresenter.UpdateLine(node);
                         Visuals.Add(edgePresenter);
-                        EdgePresenter.Add(edgePresenter);
+                        edgePresenters.Add(edgePresenter);
                     }
                 }
             }
@@ -276,7 +276,7 @@ namespace Vis2NodeTrix
             double min_x = 0;
             double min_y = 0;
 
-            foreach (BaseNodePresenter presenter in NodePresenter)
+            foreach (BaseNodePresenter presenter in nodePresenters)
             {
                 presenter.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
                 presenter.Data.Size = presenter.DesiredSize;
@@ -293,7 +293,7 @@ namespace Vis2NodeTrix
                 min_y = Math.Min(min_y, presenter.Data.Pos.Y - presenter.DesiredSize.Height/2);
             }
 
-            foreach (EdgePresenter presenter in EdgePresenter)
+            foreach (EdgePresenter presenter in edgePresenters)
             {
                 presenter.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
                 
@@ -328,7 +328,7 @@ namespace Vis2NodeTrix
             double min_x = double.PositiveInfinity;
             double min_y = double.PositiveInfinity;
 
-            foreach (BaseNodePresenter presenter in NodePresenter)
+            foreach (BaseNodePresenter presenter in nodePresenters)
             {
                 Rect rect = new Rect();
                 rect.Size = presenter.DesiredSize;
@@ -354,7 +354,7 @@ namespace Vis2NodeTrix
                 presenter.Arrange(rect);
             }
 
-            foreach (EdgePresenter presenter in EdgePresenter)
+            foreach (EdgePresenter presenter in edgePresenters)
             {
                 if (addX != 0 || addY != 0)
                 {
@@ -460,8 +460,7 @@ namespace Vis2NodeTrix
                     }
                 }
             }
-            GraphEngine test = new GraphEngine();
-            test.DotLayout(graph);
+            new GraphEngine().DotLayout(graph);
 
             graph.ConvertToLeftUpperCorner();
 
