@@ -25,7 +25,7 @@ namespace Vis2NodeTrix
         private bool translateAnimationFirstFinished;
         private Point animationEndPoint;
         private AnimationType curAnimationType;
-        private GroupNode animationToGroupGroupNode;
+        private GroupNode animationTargetGroup;
 
         #endregion
 
@@ -126,11 +126,11 @@ namespace Vis2NodeTrix
 
             // Values here are an absolute target, so the offsets below are taken from the current
             // Pos; e.g. target (300,200) from Pos (100,50) animates by (200,150).
-            if (e.Type == AnimationType.TRANSLATE_TO_MATRIX && e.Values.Length == 2 && (e.Data as GroupNode) != null)
+            if (e.Type == AnimationType.TRANSLATE_TO_MATRIX && e.Values.Length == 2 && e.Data is GroupNode)
             {
                 RenderTransform = new TranslateTransform();
                 curAnimationType = e.Type;
-                animationToGroupGroupNode = e.Data as GroupNode;
+                animationTargetGroup = e.Data as GroupNode;
                 Data.IsAnimating = true;
 
                 PowerEase pe = new PowerEase();
@@ -190,13 +190,13 @@ namespace Vis2NodeTrix
                 {
                     // The target group may not be in the graph yet; it is added once before nodes
                     // move into it.
-                    if (!gp.Nodes.Contains(animationToGroupGroupNode))
+                    if (!gp.Nodes.Contains(animationTargetGroup))
                     {
-                        gp.Nodes.Add(animationToGroupGroupNode);
+                        gp.Nodes.Add(animationTargetGroup);
                     }
                     if (Data is SimpleNode)
                     {
-                        animationToGroupGroupNode.AddNode(Data as SimpleNode);
+                        animationTargetGroup.AddNode(Data as SimpleNode);
                     }
                     else
                     {
@@ -208,7 +208,7 @@ namespace Vis2NodeTrix
                         {
                             SimpleNode node = groupNode.Nodes.ElementAt(0);
                             groupNode.RemoveNode(node);
-                            animationToGroupGroupNode.AddNode(node);
+                            animationTargetGroup.AddNode(node);
                         }
                     }
                     gp.Nodes.Remove(Data);

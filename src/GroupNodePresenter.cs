@@ -333,7 +333,7 @@ namespace Vis2NodeTrix
         QueryContinueDragEventHandler feq = new QueryContinueDragEventHandler(Drag_Query);
         this.QueryContinueDrag += feq;
 
-        draggedObjWindow = creatDraggedObjWindow((FrameworkElement)sender);
+        draggedObjWindow = createDraggedObjWindow((FrameworkElement)sender);
         // si l'element glisse la souris en dehors de la fenetre
         draggedObjWindow.Show();
 
@@ -359,7 +359,7 @@ namespace Vis2NodeTrix
     /// </summary>
     /// <param name="e"></param>
     /// <returns></returns>
-    private Window creatDraggedObjWindow(FrameworkElement e)
+    private Window createDraggedObjWindow(FrameworkElement e)
     {
       DragObjectWindow w = new DragObjectWindow();
       w.WindowStyle = WindowStyle.None;
@@ -521,10 +521,9 @@ namespace Vis2NodeTrix
     {
       if (e.Data.GetData("SimpleNode") is SimpleNodePresenter)
       {
-        GroupNode group1 = Node;
         SimpleNode inner = (e.Data.GetData("SimpleNode") as SimpleNodePresenter).Node;
 
-        group1.AddNode(inner);
+        Node.AddNode(inner);
         gp.Nodes.Remove(inner);
 
 
@@ -536,13 +535,12 @@ namespace Vis2NodeTrix
         if ((e.Data.GetData("GroupNode") as GroupNodePresenter) == this)
           return;
 
-        GroupNode group1 = Node;
         GroupNode nodeToMove = (e.Data.GetData("GroupNode") as GroupNodePresenter).Node;
 
         // Each AddNode runs while nodeToMove.Nodes is being enumerated.
         foreach (SimpleNode simpleNode in nodeToMove.Nodes)
         {
-          group1.AddNode(simpleNode);
+          Node.AddNode(simpleNode);
         }
 
         gp.Nodes.Remove(nodeToMove);

@@ -101,7 +101,7 @@ namespace Vis2NodeTrix
         /// Drop event : merge, union actions.
         /// </summary>
         /// <param name="sender"></param>
-        /// <param name="E"></param>
+        /// <param name="e"></param>
         private void SimpleNodePresenter_Drop(object sender, DragEventArgs e)
         {
             if (e.Data.GetData("SimpleNode") is SimpleNodePresenter)
@@ -112,17 +112,16 @@ namespace Vis2NodeTrix
                     e.Handled = false;
                     return;
                 }
-                SimpleNode node1 = Node;
                 SimpleNode inner = (e.Data.GetData("SimpleNode") as SimpleNodePresenter).Node;
 
                 // The new group takes the target node's position. Both nodes leave the graph
                 // before the group is added.
                 GroupNode group = new GroupNode();
-                group.Pos = node1.Pos;
+                group.Pos = Node.Pos;
                 gp.Nodes.Remove(inner);
-                gp.Nodes.Remove(node1);
+                gp.Nodes.Remove(Node);
                 group.AddNode(inner);
-                group.AddNode(node1);
+                group.AddNode(Node);
                 gp.Nodes.Add(group);
 
                 e.Handled = true;
@@ -132,39 +131,38 @@ namespace Vis2NodeTrix
             // with this node in a new group.
             if (e.Data.GetData("GroupNodeChild") is SimpleNode)
             {
-                SimpleNode child1 = Node;
-                SimpleNode child2 = e.Data.GetData("GroupNodeChild") as SimpleNode;
+                SimpleNode child = e.Data.GetData("GroupNodeChild") as SimpleNode;
 
 
-                GroupNode group2 = child2.ParentNode;
+                GroupNode parent = child.ParentNode;
 
-                group2.RemoveNode(child2);
+                parent.RemoveNode(child);
                 // An emptied group is removed from the graph. A group left with one member is
                 // dissolved, and that member returns at the group's position.
-                if (group2.Nodes.Count == 0)
+                if (parent.Nodes.Count == 0)
                 {
-                    gp.Nodes.Remove(group2);
+                    gp.Nodes.Remove(parent);
                 }
-                if (group2.Nodes.Count == 1)
+                if (parent.Nodes.Count == 1)
                 {
-                    SimpleNode lastChild = group2.Nodes.First();
+                    SimpleNode lastChild = parent.Nodes.First();
 
-                    group2.RemoveNode(lastChild);
-                    lastChild.Pos = group2.Pos;
+                    parent.RemoveNode(lastChild);
+                    lastChild.Pos = parent.Pos;
 
-                    gp.Nodes.Remove(group2);
+                    gp.Nodes.Remove(parent);
                     gp.Nodes.Add(lastChild);
                 }
 
                 GroupNode newGroup = new GroupNode();
-                newGroup.AddNode(child2);
-                newGroup.AddNode(child1);
+                newGroup.AddNode(child);
+                newGroup.AddNode(Node);
 
-                gp.Nodes.Remove(child2);
-                gp.Nodes.Remove(child1);
+                gp.Nodes.Remove(child);
+                gp.Nodes.Remove(Node);
 
                 // The new group takes the target node's position.
-                newGroup.Pos = child1.Pos;
+                newGroup.Pos = Node.Pos;
                 gp.Nodes.Add(newGroup);
 
 
@@ -175,18 +173,18 @@ namespace Vis2NodeTrix
         /// <summary>
         /// Cancel drop of an unsupported node
         /// </summary>
-        /// <param name="Sender"></param>
-        /// <param name="E"></param>
-        private void SimpleNodePresenter_DragOver(object Sender, DragEventArgs E)
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void SimpleNodePresenter_DragOver(object sender, DragEventArgs e)
         {
 
             // Only single nodes and group labels can be dropped here. Anything else shows the
             // no-drop effect.
-            if (!(E.Data.GetData("SimpleNode") is SimpleNodePresenter) &&
-              !(E.Data.GetData("GroupNodeChild") is SimpleNode))
+            if (!(e.Data.GetData("SimpleNode") is SimpleNodePresenter) &&
+              !(e.Data.GetData("GroupNodeChild") is SimpleNode))
             {
-                E.Effects = DragDropEffects.None;
-                E.Handled = false;
+                e.Effects = DragDropEffects.None;
+                e.Handled = false;
             }
 
         }
@@ -197,7 +195,7 @@ namespace Vis2NodeTrix
         /// property changed => invalidate measure
         /// </summary>
         /// <param name="sender"></param>
-        /// <param name="E"></param>
+        /// <param name="e"></param>
         private void Node_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName.Equals("Pos"))
