@@ -60,9 +60,9 @@ namespace Vis2NodeTrix
 		{
 			// Runs on the empty start collection, so the presenter is set up before any file is
 			// loaded.
-			graphPresenter1.LayoutGraph(Nodes);
+			graphPresenter.LayoutGraph(Nodes);
 
-			graphPresenter1.UpdateVisuals();
+			graphPresenter.UpdateVisuals();
 		}
 
 		#endregion
@@ -205,15 +205,15 @@ namespace Vis2NodeTrix
 			XmlElement matrix = outp.CreateElement("transform");
 			XmlElement matrixTrans = outp.CreateElement("translate");
 			XmlAttribute matrixTransValX = outp.CreateAttribute("valX");
-			matrixTransValX.InnerText = graphPresenter1.Translation.X.ToString();
+			matrixTransValX.InnerText = graphPresenter.Translation.X.ToString();
 			matrixTrans.Attributes.Append(matrixTransValX);
 			XmlAttribute matrixTransValY = outp.CreateAttribute("valY");
-			matrixTransValY.InnerText = graphPresenter1.Translation.Y.ToString();
+			matrixTransValY.InnerText = graphPresenter.Translation.Y.ToString();
 			matrixTrans.Attributes.Append(matrixTransValY);
 
 			XmlElement matrixZoom = outp.CreateElement("zoom");
 			XmlAttribute zoomValue = outp.CreateAttribute("value");
-			zoomValue.InnerText = graphPresenter1.Zoom.ToString();
+			zoomValue.InnerText = graphPresenter.Zoom.ToString();
 			matrixZoom.Attributes.Append(zoomValue);
 
 			matrix.AppendChild(matrixTrans);
@@ -267,8 +267,7 @@ namespace Vis2NodeTrix
 
 		private void loadState(XmlDocument doc)
 		{
-			string id = doc.DocumentElement.Attributes.Item(0).InnerText;
-			inputDataFile = id;
+			inputDataFile = doc.DocumentElement.Attributes.Item(0).InnerText;
 
 
 			List<SimpleNode> baseNodes = new List<SimpleNode>();
@@ -368,12 +367,10 @@ namespace Vis2NodeTrix
 
 			XmlNode matrix = doc.GetElementsByTagName("translate").Item(0);
 			// Reads valX and then valY by position, the order they are written in.
-			Point nextTranslation = new Point(double.Parse(matrix.Attributes.Item(0).InnerText), double.Parse(matrix.Attributes.Item(1).InnerText));
-			graphPresenter1.Translation = nextTranslation;
+			graphPresenter.Translation = new Point(double.Parse(matrix.Attributes.Item(0).InnerText), double.Parse(matrix.Attributes.Item(1).InnerText));
 
 			XmlNode zoom = doc.GetElementsByTagName("zoom").Item(0);
-			double nextZoom = double.Parse(zoom.Attributes.Item(0).InnerText);
-			graphPresenter1.Zoom = nextZoom;
+			graphPresenter.Zoom = double.Parse(zoom.Attributes.Item(0).InnerText);
 		}
 
 		#endregion
@@ -400,8 +397,8 @@ namespace Vis2NodeTrix
 
 		private void relayout()
 		{
-			graphPresenter1.LayoutGraph(Nodes);
-			graphPresenter1.UpdateVisuals();
+			graphPresenter.LayoutGraph(Nodes);
+			graphPresenter.UpdateVisuals();
 		}
 
 		private void SaveButton_Click(object sender, RoutedEventArgs e)
@@ -458,8 +455,8 @@ namespace Vis2NodeTrix
 
 					// Raw data has no saved view, so translation and zoom go back to identity.
 					Nodes.Clear();
-					graphPresenter1.Translation = new Point(0, 0);
-					graphPresenter1.Zoom = 1.0;
+					graphPresenter.Translation = new Point(0, 0);
+					graphPresenter.Zoom = 1.0;
 
 					//get base list
 					foreach (SimpleNode baseNode in table)
@@ -472,10 +469,10 @@ namespace Vis2NodeTrix
 					relayout();
 
 					//[HACK] force resizing
-					graphPresenter1.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-					graphPresenter1.Arrange(new Rect(new Point(0, 0), graphPresenter1.DesiredSize));
+					graphPresenter.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+					graphPresenter.Arrange(new Rect(new Point(0, 0), graphPresenter.DesiredSize));
 
-					graphPresenter1.UpdateVisuals();
+					graphPresenter.UpdateVisuals();
 				}
 			}
 		}
@@ -489,7 +486,7 @@ namespace Vis2NodeTrix
 			{
 				SimpleNodePresenter nodeView = e.Data.GetData("SimpleNode") as SimpleNodePresenter;
 
-				Point dropPosition = e.GetPosition(this.graphPresenter1);
+				Point dropPosition = e.GetPosition(this.graphPresenter);
 
 				// Moves the node so the point where it was grabbed stays under the cursor. With
 				// the cursor at (300, 200), Border at 20 and dragPoint at (10, 5), Pos becomes
@@ -503,7 +500,7 @@ namespace Vis2NodeTrix
 			{
 				GroupNodePresenter nodeView = e.Data.GetData("GroupNode") as GroupNodePresenter;
 
-				Point dropPosition = e.GetPosition(this.graphPresenter1);
+				Point dropPosition = e.GetPosition(this.graphPresenter);
 
 				dropPosition = new Point(dropPosition.X - GraphPresenter.Border / 2 - nodeView.dragPoint.X, dropPosition.Y - GraphPresenter.Border / 2 - nodeView.dragPoint.Y);
 
@@ -515,7 +512,7 @@ namespace Vis2NodeTrix
 				SimpleNode outNode = e.Data.GetData("GroupNodeChild") as SimpleNode;
 				GroupNode parent = outNode.ParentNode;
 
-				Point dropPosition = e.GetPosition(this.graphPresenter1);
+				Point dropPosition = e.GetPosition(this.graphPresenter);
 
 				// A child dragged out of a group has no grab offset, so only the half-Border shift
 				// applies.
@@ -532,14 +529,14 @@ namespace Vis2NodeTrix
 					parent.RemoveNode(outSimpleNode);
 					outSimpleNode.Pos = parent.Pos;
 
-					graphPresenter1.Nodes.Add(outSimpleNode);
-					graphPresenter1.Nodes.Remove(parent);
+					graphPresenter.Nodes.Add(outSimpleNode);
+					graphPresenter.Nodes.Remove(parent);
 				}
 
 				// add node
-				graphPresenter1.Nodes.Add(outNode);
+				graphPresenter.Nodes.Add(outNode);
 				outNode.Pos = dropPosition;
-				graphPresenter1.UpdateVisuals();
+				graphPresenter.UpdateVisuals();
 
 			}
 		}
@@ -550,7 +547,7 @@ namespace Vis2NodeTrix
 			{
 				SimpleNodePresenter nodeView = e.Data.GetData("SimpleNode") as SimpleNodePresenter;
 
-				Point dropPosition = e.GetPosition(this.graphPresenter1);
+				Point dropPosition = e.GetPosition(this.graphPresenter);
 
 				dropPosition = new Point(dropPosition.X - GraphPresenter.Border / 2 - nodeView.dragPoint.X, dropPosition.Y - GraphPresenter.Border / 2 - nodeView.dragPoint.Y);
 
@@ -563,7 +560,7 @@ namespace Vis2NodeTrix
 			{
 				GroupNodePresenter nodeView = e.Data.GetData("GroupNode") as GroupNodePresenter;
 
-				Point dropPosition = e.GetPosition(this.graphPresenter1);
+				Point dropPosition = e.GetPosition(this.graphPresenter);
 
 				dropPosition = new Point(dropPosition.X - GraphPresenter.Border / 2 - nodeView.dragPoint.X, dropPosition.Y - GraphPresenter.Border / 2 - nodeView.dragPoint.Y);
 
@@ -586,21 +583,21 @@ namespace Vis2NodeTrix
 		private void ScrollViewer_MouseWheel(object sender, MouseWheelEventArgs e)
 		{
 			//zoom with mousecenter factor
-			Point mouse = e.GetPosition(this.graphPresenter1);
-			Point before = graphPresenter1.RenderTransform.Transform(mouse);
+			Point mouse = e.GetPosition(this.graphPresenter);
+			Point before = graphPresenter.RenderTransform.Transform(mouse);
 
 
 			// One wheel notch (Delta 120) gives 1.06, and squaring that gives about 1.124 per
 			// notch. A notch back gives 0.94² ≈ 0.884, so zooming in and out by one notch each
 			// does not land exactly on the starting zoom.
 			double stepSize = 1 + (e.Delta / 2000.0);
-			stepSize = stepSize * stepSize * graphPresenter1.Zoom;
-			graphPresenter1.Zoom = stepSize;
+			stepSize = stepSize * stepSize * graphPresenter.Zoom;
+			graphPresenter.Zoom = stepSize;
 
 			//apply center factor
-			Point after = graphPresenter1.RenderTransform.Transform(mouse);
+			Point after = graphPresenter.RenderTransform.Transform(mouse);
 			Point posDiff = new Point(before.X - after.X, before.Y - after.Y);
-			graphPresenter1.Translation = new Point(graphPresenter1.Translation.X + posDiff.X, graphPresenter1.Translation.Y + posDiff.Y);
+			graphPresenter.Translation = new Point(graphPresenter.Translation.X + posDiff.X, graphPresenter.Translation.Y + posDiff.Y);
 
 			Console.WriteLine("Difference: {0}  {1}", posDiff.X, posDiff.Y);
 			e.Handled = true;
@@ -613,7 +610,7 @@ namespace Vis2NodeTrix
 			if (Keyboard.IsKeyDown(Key.LeftCtrl))
 			{
 				//(CTRL-Pressed) Box-Select
-				boxSelectPoint = e.GetPosition(this.graphPresenter1);
+				boxSelectPoint = e.GetPosition(this.graphPresenter);
 				showBoxSelectWindow();
 
 				panPoint = new Point(0, 0);
@@ -657,7 +654,7 @@ namespace Vis2NodeTrix
 			boxSelectWindow.Content = rect;
 
 			//apply mouse position
-			Point screen = this.graphPresenter1.PointToScreen(boxSelectPoint);
+			Point screen = this.graphPresenter.PointToScreen(boxSelectPoint);
 			boxSelectWindow.Left = screen.X;
 			boxSelectWindow.Top = screen.Y;
 
@@ -675,9 +672,9 @@ namespace Vis2NodeTrix
 				if (boxSelectWindow == null || !boxSelectWindow.IsVisible)
 				{
 					Point mouse = e.GetPosition(this);
-					double x = mouse.X - panPoint.X + graphPresenter1.Translation.X;
-					double y = mouse.Y - panPoint.Y + graphPresenter1.Translation.Y;
-					graphPresenter1.Translation = new Point(x, y);
+					double x = mouse.X - panPoint.X + graphPresenter.Translation.X;
+					double y = mouse.Y - panPoint.Y + graphPresenter.Translation.Y;
+					graphPresenter.Translation = new Point(x, y);
 					panPoint = mouse;
 					return;
 				}
@@ -695,9 +692,9 @@ namespace Vis2NodeTrix
 					boxSelectWindow.Close();
 				}
 
-				Point mouse = e.GetPosition(this.graphPresenter1);
-				Point mouseS = this.graphPresenter1.PointToScreen(mouse);
-				Point selectS = this.graphPresenter1.PointToScreen(boxSelectPoint);
+				Point mouse = e.GetPosition(this.graphPresenter);
+				Point mouseS = this.graphPresenter.PointToScreen(mouse);
+				Point selectS = this.graphPresenter.PointToScreen(boxSelectPoint);
 
 				boxSelectWindow.Left = Math.Min(mouseS.X, selectS.X);
 				boxSelectWindow.Top = Math.Min(mouseS.Y, selectS.Y);
@@ -716,10 +713,10 @@ namespace Vis2NodeTrix
 				boxSelectWindow.Close();
 
 				//get box-select sizes
-				Point mouse = e.GetPosition(this.graphPresenter1);
+				Point mouse = e.GetPosition(this.graphPresenter);
 
 				Point middlePoint = new Point(0, 0);
-				List<BaseNode> inx = new List<BaseNode>();
+				List<BaseNode> nodesInBox = new List<BaseNode>();
 
 				// The box corners are shifted by half of Border into node coordinates, the same
 				// shift that drop positions get.
@@ -729,7 +726,7 @@ namespace Vis2NodeTrix
 				double maxy = Math.Max(boxSelectPoint.Y, mouse.Y) - GraphPresenter.Border / 2;
 
 				//get nodes in rect
-				foreach (BaseNode node in this.graphPresenter1.Nodes)
+				foreach (BaseNode node in this.graphPresenter.Nodes)
 				{
 					// Pos is treated as the node centre. A node counts only if its whole extent
 					// lies inside the box, not just part of it.
@@ -740,32 +737,32 @@ namespace Vis2NodeTrix
 						)
 					{
 						//node in rect
-						inx.Add(node);
+						nodesInBox.Add(node);
 						middlePoint += new Vector(node.Pos.X, node.Pos.Y);
 					}
 				}
 				// Fewer than two nodes cannot form a group, so the selection is simply dropped.
-				if (inx.Count < 2)
+				if (nodesInBox.Count < 2)
 				{
 					boxSelectPoint = new Point(0, 0);
 					return;
 				}
 
 				//calc middle point
-				middlePoint = new Point(middlePoint.X / inx.Count, middlePoint.Y / inx.Count);
+				middlePoint = new Point(middlePoint.X / nodesInBox.Count, middlePoint.Y / nodesInBox.Count);
 
 				//create temporary matrixnode
-				GroupNode matrixpoint = new GroupNode();
-				matrixpoint.Pos = middlePoint;
+				GroupNode matrixNode = new GroupNode();
+				matrixNode.Pos = middlePoint;
 
 				double[] points = { middlePoint.X, middlePoint.Y };
 
 				//translate other nodes to temporary matrixnode
-				foreach (BaseNode node in inx)
+				foreach (BaseNode node in nodesInBox)
 				{
 					// Each node animates towards the shared centre and carries the same temporary
 					// group along with it.
-					node.OnAnimation(AnimationType.TRANSLATE_TO_MATRIX, points, matrixpoint);
+					node.OnAnimation(AnimationType.TRANSLATE_TO_MATRIX, points, matrixNode);
 				}
 
 				boxSelectPoint = new Point(0, 0);
@@ -782,8 +779,8 @@ namespace Vis2NodeTrix
 		{
 			// Sized to the presenter at each export, as the cropped image is.
 			RenderTargetBitmap renderTarget = new RenderTargetBitmap(
-				(int)graphPresenter1.ActualWidth,
-				(int)graphPresenter1.ActualHeight,
+				(int)graphPresenter.ActualWidth,
+				(int)graphPresenter.ActualHeight,
 				96, 96, PixelFormats.Default);
 
 
@@ -802,13 +799,13 @@ namespace Vis2NodeTrix
 			if (savefile.ShowDialog() == true)
 			{
 				// reset render transformation
-				Transform transform = graphPresenter1.RenderTransform;
-				graphPresenter1.RenderTransform = new TransformGroup();
-				graphPresenter1.UpdateLayout();
+				Transform transform = graphPresenter.RenderTransform;
+				graphPresenter.RenderTransform = new TransformGroup();
+				graphPresenter.UpdateLayout();
 
 				// render to bitmap
 
-				RenderTargetBitmap rendered = RenderVisual(graphPresenter1);
+				RenderTargetBitmap rendered = RenderVisual(graphPresenter);
 
 				// save to png
 				PngBitmapEncoder pngEncoder = new PngBitmapEncoder();
@@ -828,17 +825,15 @@ namespace Vis2NodeTrix
 
 				// The crop starts one pixel before the smallest node coordinate, clamped at 0.
 				// With minCoords at (120, 80), this gives x0 = 119 and y0 = 79.
-				int x0 = (int)Math.Max(0, graphPresenter1.minCoords.X - 1);
-				int y0= (int)Math.Max(0, graphPresenter1.minCoords.Y - 1);
+				int x0 = (int)Math.Max(0, graphPresenter.minCoords.X - 1);
+				int y0= (int)Math.Max(0, graphPresenter.minCoords.Y - 1);
 
 				//change limits
-				System.Drawing.Bitmap limg = new System.Drawing.Bitmap((int)graphPresenter1.ActualWidth - x0 + 50, (int)graphPresenter1.ActualHeight - y0 + 50);
-				var gr = System.Drawing.Graphics.FromImage(limg);
-				using (gr)
+				System.Drawing.Bitmap limg = new System.Drawing.Bitmap((int)graphPresenter.ActualWidth - x0 + 50, (int)graphPresenter.ActualHeight - y0 + 50);
+				using (var gr = System.Drawing.Graphics.FromImage(limg))
 				{
 					gr.DrawImage(img, 50, 50, new System.Drawing.Rectangle(x0, y0, img.Width - x0, img.Height - y0), System.Drawing.GraphicsUnit.Pixel);
 					gr.Flush();
-					gr.Dispose();
 				}
 
 				limg.Save(savefile.FileName);
@@ -851,8 +846,8 @@ namespace Vis2NodeTrix
 				limg = null;
 
 				// restore old render transformation
-				graphPresenter1.RenderTransform = transform;
-				graphPresenter1.UpdateLayout();
+				graphPresenter.RenderTransform = transform;
+				graphPresenter.UpdateLayout();
 
 				// cleanup
 				rendered.Clear();
