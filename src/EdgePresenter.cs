@@ -41,7 +41,7 @@ namespace Vis2NodeTrix {
       // (90,30).
       if (edge.Points.Count == 0) {
         for (double i = 0; i < 4; i++) {
-          edge.Points.Add(Edge.Tail.Pos + currentLength * (double)i / 3.0);
+          edge.Points.Add(Edge.Tail.Pos + currentLength * i / 3.0);
         }
       }
 
@@ -113,8 +113,7 @@ namespace Vis2NodeTrix {
             difference.Y = difference.Y * translationFactorY;
           }
 
-          difference = (Vector)(difference + head);
-          Edge.Points[i] = new Point(difference.X, difference.Y);
+          Edge.Points[i] = difference + head;
         }
 
         // Stored only after rescaling, so the next move is measured against the geometry just

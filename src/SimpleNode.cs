@@ -25,7 +25,7 @@ namespace Vis2NodeTrix {
       }
       this.connections.Add(edge);
       if (!_noCall) {
-        _node.AddOriginalNode(this, edge, _noCall = true);
+        _node.AddOriginalNode(this, edge, _noCall: true);
       }
     }
 
