@@ -107,7 +107,7 @@ namespace Vis2NodeTrix
     #region public variables
     /// <summary>
     /// Mouse position where group node has been clicked. It's determine offset
-    /// between the top-left corner of group node and the mouse.
+    /// between the centre of group node and the mouse.
     /// </summary>
     public Point dragPoint;
 

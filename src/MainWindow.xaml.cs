@@ -489,8 +489,8 @@ namespace Vis2NodeTrix
 				Point dropPosition = e.GetPosition(this.graphPresenter);
 
 				// Moves the node so the point where it was grabbed stays under the cursor. With
-				// the cursor at (300, 200), Border at 20 and dragPoint at (10, 5), Pos becomes
-				// (300 - 10 - 10, 200 - 10 - 5) = (280, 185).
+				// the cursor at (300, 200), Border at 100 and dragPoint at (10, 5), Pos becomes
+				// (300 - 50 - 10, 200 - 50 - 5) = (240, 145).
 				dropPosition = new Point(dropPosition.X - GraphPresenter.Border / 2 - nodeView.dragPoint.X, dropPosition.Y - GraphPresenter.Border / 2 - nodeView.dragPoint.Y);
 
 				nodeView.Node.Pos = dropPosition;

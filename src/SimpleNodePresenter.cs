@@ -69,8 +69,8 @@ namespace Vis2NodeTrix
         }
 
         /// <summary>
-        /// initialise the offset between the mouse position and the top left 
-        /// corner of the node.
+        /// initialise the offset between the mouse position and the centre
+        /// of the node.
         /// </summary>
         public Point dragPoint;
 
